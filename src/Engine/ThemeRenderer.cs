@@ -1,5 +1,6 @@
 using System.Diagnostics;
-using System.Net;
+// Mono 的 WebUtility.HtmlEncode 把中文也转成 &#nnnn;，这里只转义 HTML 语法字符
+using WebUtility = GzhTypeset.Engine.HtmlText;
 using System.Text;
 using System.Text.RegularExpressions;
 using Markdig;
@@ -484,7 +485,7 @@ public sealed class ThemeRenderer
                                 }
                             }
                         }
-                        var marker = isTask ? "" : list.IsOrdered ? $"<span leaf=\"\" style=\"color:{ctx.Theme.Token("primary", "")};font-weight:700;\">{n}.&nbsp;&nbsp;</span>" : $"<span leaf=\"\" style=\"color:{ctx.Theme.Token("primary", "")};font-weight:700;\">·&nbsp;&nbsp;</span>";
+                        var marker = isTask ? "" : list.IsOrdered ? $"<span leaf=\"\" style=\"color:{ctx.Theme.Token("primary", "")};font-weight:700;\">{n}.&nbsp;&nbsp;</span>" : $"<span leaf=\"\" style=\"color:{ctx.Theme.Token("primary", "")};font-weight:700;\">&middot;&nbsp;&nbsp;</span>";
                         items.Append(Fill(tpl, ctx.Theme, new() { ["text"] = content, ["marker"] = marker }));
                     }
                     Emit(ctx, "ul", new() { ["items"] = items.ToString() });
