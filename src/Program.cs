@@ -278,7 +278,8 @@ static class Program
     /// 这里先把自己接到父进程控制台、把 Out 换到本进程句柄；没有父控制台（双击运行）才落盘。</summary>
     static int LicenseCli(string? code)
     {
-        bool hasConsole = AttachConsole(-1);
+        // Linux/Mono 上控制台本来就连着，kernel32 也不存在
+        bool hasConsole = !OperatingSystem.IsWindows() || AttachConsole(-1);
         // Replaces Out with a writer on this process's standard output handle. AutoFlush makes
         // each line appear before the process exits.
         if (hasConsole) Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
@@ -418,7 +419,7 @@ static class Program
         {
             // The return value is ignored. Without a parent console the writes go nowhere, and the
             // report remains in diag.txt and the log.
-            AttachConsole(-1);
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);
             // UTF-8 so the Chinese report text displays correctly in the console.
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             Console.WriteLine(report);
