@@ -189,6 +189,7 @@ public static class PdfImporter
                 // 操作符
                 int st = i;
                 while (i < s.Length && !IsDelim(s[i])) i++;
+                if (i == st) i++;   // [ ] { } % << 这类不起 token 的分隔符：跳过，否则原地打转
                 string op = s.Substring(st, i - st);
                 if (op is "Td" or "TD" or "T*" or "Tm" or "ET" or "TJ" or "Tj")
                 { BreakLine(); }
