@@ -43,10 +43,12 @@ public class CliTests
         var outHtml = Path.Combine(dir, "out.html");
         var (code, output) = Exe.Run("--render", WriteArticle(dir), outHtml, "qingyan-blue");
         Assert.True(code == 0, output);
-        Assert.Contains("封面标题", File.ReadAllText(outHtml + ".fragment.html"));
+        // The timeline falls back to its item text; the cover has no fallback and only warns.
+        Assert.Contains("2023 | 起步 | 小团队 | 试点", File.ReadAllText(outHtml + ".fragment.html"));
         var stats = File.ReadAllText(outHtml + ".stats.txt");
         Assert.Contains("theme=qingyan-blue", stats);
         Assert.Contains("主题缺少 cover 组件", stats);
+        Assert.Contains("主题缺少 timeline 组件", stats);
     }
 
     [Fact]
