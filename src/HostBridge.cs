@@ -709,9 +709,14 @@ public sealed class HostBridge
         // 只放行 https，别的不碰
         if (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("只允许打开 https 链接");
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        OpenUrl(url);
         return new JsonObject { ["ok"] = true };
     }
+
+    /// <summary>系统默认浏览器打开链接。Mono 的 ShellExecute 找不到 xdg-open，Linux 上直接调用它。</summary>
+    private static void OpenUrl(string url) => Process.Start(OperatingSystem.IsWindows()
+        ? new ProcessStartInfo(url) { UseShellExecute = true }
+        : new ProcessStartInfo("xdg-open", url) { UseShellExecute = false });
 
     /// <summary>从整页 HTML 里抠出文章正文那一段。
     /// 剪贴板里一般是公众号编辑器取出来的整页 outerHTML，带着 head / 脚本 / 配置，
@@ -790,7 +795,7 @@ public sealed class HostBridge
         var r = await new ServerClient().CreateOrderAsync(product, License.MachineId);
         var payUrl = r["pay_url"]?.GetValue<string>() ?? "";
         if (string.IsNullOrEmpty(payUrl)) throw new InvalidOperationException("下单成功但没拿到支付链接");
-        Process.Start(new ProcessStartInfo(payUrl) { UseShellExecute = true });
+        OpenUrl(payUrl);
         return new JsonObject
         {
             ["orderNo"] = r["order_no"]?.GetValue<string>() ?? "",
