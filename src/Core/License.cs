@@ -8,7 +8,9 @@ namespace GzhTypeset.Core;
 public sealed class LicenseState
 {
     public string Plan { get; set; } = "free";
-    public bool IsPro => Plan != "free" && !string.IsNullOrEmpty(Token);
+    /// <summary>本次运行里服务器答过。存盘的状态本身不算数，改文件成不了 Pro。</summary>
+    public bool Verified { get; set; }
+    public bool IsPro => Verified && Plan != "free" && !string.IsNullOrEmpty(Token);
     public string MaskedCode { get; set; } = "";
     public long Balance { get; set; }
     public int MaxAccounts { get; set; }
@@ -53,7 +55,7 @@ public static class License
     public static async Task<Activation> ActivateAsync(string code)
     {
         var r = await new ServerClient().ActivateAsync(code, MachineId);
-        var s = new LicenseState { MaskedCode = Mask(code) };
+        var s = new LicenseState { MaskedCode = Mask(code), Verified = true };
         Apply(s, r);
         State = s;
         Save();
@@ -67,6 +69,7 @@ public static class License
         try
         {
             Apply(State, await new ServerClient().MeAsync(State.Token!));
+            State.Verified = true;
             Save();
             return true;
         }

@@ -96,6 +96,19 @@ public class CliTests
     }
 
     [Fact]
+    public void License_saved_on_disk_alone_does_not_make_pro()
+    {
+        var config = Exe.TempDir();
+        Directory.CreateDirectory(Path.Combine(config, "GzhTypeset"));
+        File.WriteAllText(Path.Combine(config, "GzhTypeset", "license.json"),
+            "{\"plan\":\"pro\",\"token\":\"t\",\"balance\":9,\"token_expires\":\"2099-01-01T00:00:00Z\"}");
+        var (code, output) = Exe.Run(new[] { "--license" }, env: new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = config });
+        Assert.Equal(0, code);
+        Assert.Contains("免费版（pro）", output);
+        Assert.Contains("仅 moyu-green", output);
+    }
+
+    [Fact]
     public void License_activation_without_a_server_gives_the_network_reason()
     {
         var (code, output) = Exe.Run(new[] { "--license", "GZH-TEST-0000" }, env: new Dictionary<string, string> { ["GZH_API_BASE"] = "http://127.0.0.1:9" });
