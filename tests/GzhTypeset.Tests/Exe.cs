@@ -11,7 +11,7 @@ static class Exe
     public static string Root { get; } = FindRoot();
     public static string Dir => Path.Combine(Root, "src", "bin", Config, "net48");
     public static string Path_ => Path.Combine(Dir, "GzhTypeset.exe");
-    static string Config => AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+    public static string Config => AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
 
     static string FindRoot()
     {
@@ -27,18 +27,10 @@ static class Exe
         return d;
     }
 
-    /// <summary>Runs mono GzhTypeset.exe with args; returns exit code and the combined output.</summary>
-    public static (int Code, string Out) Run(IEnumerable<string> args, bool display = false, IDictionary<string, string>? env = null, int timeoutMs = 120_000)
+    /// <summary>mono GzhTypeset.exe args (under xvfb-run -a with display) in its own user folders unless env names them.</summary>
+    public static ProcessStartInfo StartInfo(IEnumerable<string> args, bool display = false, IDictionary<string, string>? env = null)
     {
-        var psi = new ProcessStartInfo(display ? "xvfb-run" : "mono")
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            WorkingDirectory = Dir,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8,
-        };
+        var psi = new ProcessStartInfo(display ? "xvfb-run" : "mono") { UseShellExecute = false, WorkingDirectory = Dir };
         if (display) { psi.ArgumentList.Add("-a"); psi.ArgumentList.Add("mono"); }
         psi.ArgumentList.Add(Path_);
         foreach (var a in args) psi.ArgumentList.Add(a);
@@ -47,6 +39,15 @@ static class Exe
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
         psi.Environment["XDG_DATA_HOME"] = Path.Combine(home, "data");
         foreach (var kv in env ?? new Dictionary<string, string>()) psi.Environment[kv.Key] = kv.Value;
+        return psi;
+    }
+
+    /// <summary>Runs mono GzhTypeset.exe with args; returns exit code and the combined output.</summary>
+    public static (int Code, string Out) Run(IEnumerable<string> args, bool display = false, IDictionary<string, string>? env = null, int timeoutMs = 120_000)
+    {
+        var psi = StartInfo(args, display, env);
+        psi.RedirectStandardOutput = psi.RedirectStandardError = true;
+        psi.StandardOutputEncoding = psi.StandardErrorEncoding = Encoding.UTF8;
         using var p = Process.Start(psi)!;
         var so = p.StandardOutput.ReadToEndAsync();
         var se = p.StandardError.ReadToEndAsync();

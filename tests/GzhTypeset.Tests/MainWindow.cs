@@ -15,17 +15,14 @@ public sealed class MainWindow : IDisposable
     readonly Process _p;
     readonly ClientWebSocket _ws = new();
     int _seq;
-    public string Home { get; } = Exe.TempDir();
-    public string DataDir => Path.Combine(Home, "config", "GzhTypeset");
 
     public MainWindow()
     {
-        var psi = new ProcessStartInfo("xvfb-run") { UseShellExecute = false, WorkingDirectory = Exe.Dir };
-        foreach (var a in new[] { "-a", "mono", Exe.Path_ }) psi.ArgumentList.Add(a);
-        psi.Environment["GZH_API_BASE"] = _api.BaseUrl;
-        psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(Home, "config");
-        psi.Environment["XDG_DATA_HOME"] = Path.Combine(Home, "data");
-        psi.Environment["BROWSER"] = "true"; // pay links open nowhere
+        var psi = Exe.StartInfo([], display: true, env: new Dictionary<string, string>
+        {
+            ["GZH_API_BASE"] = _api.BaseUrl,
+            ["BROWSER"] = "true", // pay links open nowhere
+        });
         _p = Process.Start(psi)!;
         var page = FindPage();
         _ws.ConnectAsync(new Uri(page), CancellationToken.None).Wait(10_000);
