@@ -189,7 +189,8 @@ public static class PdfImporter
                 // 操作符
                 int st = i;
                 while (i < s.Length && !IsDelim(s[i])) i++;
-                if (i == st) i++;   // [ ] { } % << 这类不起 token 的分隔符：跳过，否则原地打转
+                // [ ] { } % 这类不起 token 的分隔符：跳过，否则原地打转；<< >> 整个跳过，字典里不出字
+                if (i == st) i += i + 1 < s.Length && s[i] is '<' or '>' && s[i + 1] == s[i] ? 2 : 1;
                 string op = s.Substring(st, i - st);
                 if (op is "Td" or "TD" or "T*" or "Tm" or "ET" or "TJ" or "Tj")
                 { BreakLine(); }

@@ -50,7 +50,10 @@ public class ImportTests
         Assert.Contains("导入失败：这不是一个正常的 .docx 文件", output);
     }
 
-    /// <summary>A one-page PDF whose text is shown with TJ arrays through a two-byte font mapped by a ToUnicode CMap.</summary>
+    /// <summary>
+    /// A one-page tagged PDF, as browsers print it: each line in marked content with a property list,
+    /// its text shown with TJ arrays through a two-byte font mapped by a ToUnicode CMap.
+    /// </summary>
     static byte[] MakePdf(params (int Size, string Text)[] lines)
     {
         var chars = lines.SelectMany(l => l.Text).Distinct().ToList();
@@ -61,7 +64,7 @@ public class ImportTests
         {
             // Kerning numbers between the strings, as TJ arrays carry them.
             var parts = text.Select(c => $"<{Hex(c)}>");
-            content.Append($"BT /F1 {size} Tf 72 {y -= size * 2} Td [{string.Join(" -20 ", parts)}] TJ ET\n");
+            content.Append($"/P <</MCID {y % 7} >>BDC BT /F1 {size} Tf 72 {y -= size * 2} Td [{string.Join(" -20 ", parts)}] TJ ET EMC\n");
         }
         var cmap = $"/CIDInit /ProcSet findresource begin\nbegincmap\n{chars.Count} beginbfchar\n"
             + string.Concat(chars.Select(c => $"<{Hex(c)}> <{(int)c:X4}>\n")) + "endbfchar\nendcmap\nend\n";
