@@ -465,7 +465,7 @@ public static class MathRenderer
         f.Ascent = char.IsUpper(c) || char.IsDigit(c) ? 0.70 * em : 0.47 * em;
         f.Descent = "(),;[]/|".Contains(c) ? 0.24 * em : 0.16 * em;
         string italic = upright || char.IsDigit(c) ? "" : " font-style=\"italic\"";
-        f.Svg = $"<text x=\"0\" y=\"0\"{italic}>{Esc(c.ToString())}</text>";
+        f.Svg = $"<text x=\"0\" y=\"0\" font-size=\"{N(em)}\"{italic}>{Esc(c.ToString())}</text>";
         return f;
     }
 
@@ -474,7 +474,7 @@ public static class MathRenderer
         double w = 0, A = 0.47 * em, D = 0.16 * em;
         foreach (var c in s) { w += CharWidth(c, em); A = Math.Max(A, char.IsUpper(c) || char.IsDigit(c) ? 0.7 * em : 0.47 * em); D = Math.Max(D, "(),;[]/|".Contains(c) ? 0.24 * em : 0.16 * em); }
         string italic = upright ? "" : " font-style=\"italic\"";
-        return new Frag { Width = w, Ascent = A, Descent = D, Svg = $"<text x=\"0\" y=\"0\"{italic}>{Esc(s)}</text>" };
+        return new Frag { Width = w, Ascent = A, Descent = D, Svg = $"<text x=\"0\" y=\"0\" font-size=\"{N(em)}\"{italic}>{Esc(s)}</text>" };
     }
 
     private static double CharWidth(char c, double em)

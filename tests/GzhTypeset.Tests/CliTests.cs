@@ -83,6 +83,9 @@ public class CliTests
         var text = File.ReadAllText(svg);
         Assert.StartsWith("<svg", text);
         Assert.Contains("<line", text);
+        // Each glyph is drawn at the size it was laid out at: fraction parts 0.92em, the superscript 0.72em of 18.
+        Assert.Contains("font-size=\"16.56\" font-style=\"italic\">E<", text);
+        Assert.Contains("font-size=\"12.96\">2<", text);
     }
 
     [Fact]
