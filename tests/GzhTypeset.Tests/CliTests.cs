@@ -52,6 +52,21 @@ public class CliTests
     }
 
     [Fact]
+    public void Inline_image_stays_in_its_paragraph_in_every_built_in_theme()
+    {
+        var dir = Exe.TempDir();
+        var md = Path.Combine(dir, "in.md");
+        File.WriteAllText(md, "文字 ![](a.png) 文字\n");
+        foreach (var theme in new[] { "moyu-green", "nuanyang-orange", "qingyan-blue", "shuimo-ink" })
+        {
+            var outHtml = Path.Combine(dir, theme + ".html");
+            var (code, output) = Exe.Run("--render", md, outHtml, theme);
+            Assert.True(code == 0, output);
+            Assert.Matches("<p[^>]*>文字 <img src=\"a.png\"[^<]*> 文字</p>", File.ReadAllText(outHtml + ".fragment.html"));
+        }
+    }
+
+    [Fact]
     public void Bench_writes_bench_txt_beside_the_input()
     {
         var dir = Exe.TempDir();
