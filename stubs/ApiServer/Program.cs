@@ -48,18 +48,11 @@ app.MapPost("/v1/order/create", (JsonObject body, HttpRequest req) =>
 app.MapGet("/v1/order/status", (string? order_no) =>
     order_no != null && orders.ContainsKey(order_no) ? Results.Json(new { status = "unpaid" }) : Fail(404, "订单不存在"));
 
-// A url starting with "/" in version.json is taken as a page of the stand-in itself.
-app.MapGet("/v1/version/latest", (HttpRequest req) =>
-{
-    var v = Data("version.json");
-    if (v["url"]?.ToString() is { } url && url.StartsWith('/')) v["url"] = $"{req.Scheme}://{req.Host}{url}";
-    return Results.Json(v);
-});
+app.MapGet("/v1/version/latest", () => Results.Json(Data("version.json")));
 
 IResult Page(string title, string text) => Results.Content(
     $"<!doctype html><meta charset=utf-8><title>{title}</title><p>{System.Net.WebUtility.HtmlEncode(text)}</p>", "text/html; charset=utf-8");
 app.MapGet("/pay/{orderNo}", (string orderNo) => Page("支付（替身）", $"这是支付页的替身：订单 {orderNo} 不会扣款，也不会变成已支付。"));
-app.MapGet("/download", () => Page("下载（替身）", "这是下载页的替身：这里没有可下载的安装包。"));
 
 app.Map("/v1/{**rest}", () => Fail(404, "接口不存在"));
 

@@ -66,6 +66,7 @@ public class MainWindowTests(MainWindow w) : IClassFixture<MainWindow>
         var u = w.Call("app.update")!;
         Assert.Equal("0.9.16", u["current"]!.ToString());
         Assert.True(u["hasUpdate"]!.GetValue<bool>());
+        Assert.True(w.Call("app.open", O(("url", u["url"]!.ToString())))!["ok"]!.GetValue<bool>()); // 打开下载页
         Assert.Equal("只允许打开 https 链接", w.Error("app.open", O(("url", "http://127.0.0.1/"))));
     }
 
