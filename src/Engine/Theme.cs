@@ -32,10 +32,9 @@ public sealed class Theme
     private static Theme Load(string dir)
     {
         var json = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "theme.json")))!.AsObject();
-        var id = json["id"]?.GetValue<string>();
         return new Theme
         {
-            Id = string.IsNullOrEmpty(id) ? Path.GetFileName(dir) : id!,
+            Id = Path.GetFileName(dir), // 主题 id 就是文件夹名（导入、另存都按文件夹命名）
             Name = json["name"]?.GetValue<string>() ?? Path.GetFileName(dir),
             Version = json["version"]?.GetValue<string>() ?? "",
             Dir = dir,

@@ -15,6 +15,7 @@ public sealed class MainWindow : IDisposable
     readonly Process _p;
     readonly ClientWebSocket _ws = new();
     int _seq;
+    Dictionary<string, string> _display = new();
 
     public MainWindow()
     {
@@ -43,6 +44,8 @@ public sealed class MainWindow : IDisposable
                 var profile = args.FirstOrDefault(a => a.StartsWith("--user-data-dir="))?.Split('=', 2)[1];
                 if (profile == null || !args.Any(a => a.StartsWith("--class=")) || !File.Exists(Path.Combine(profile, "DevToolsActivePort"))) continue;
                 var port = File.ReadAllLines(Path.Combine(profile, "DevToolsActivePort"))[0];
+                _display = File.ReadAllText(Path.Combine(dir, "environ")).Split('\0').Where(e => e.StartsWith("DISPLAY=") || e.StartsWith("XAUTHORITY="))
+                    .ToDictionary(e => e.Split('=', 2)[0], e => e.Split('=', 2)[1]);
                 try
                 {
                     var list = JsonNode.Parse(http.GetStringAsync($"http://127.0.0.1:{port}/json/list").Result)!.AsArray();
@@ -91,6 +94,18 @@ public sealed class MainWindow : IDisposable
             + ".then(r => ({ ok: r === undefined ? null : r }), e => ({ error: e.message }))")!;
         if (r["error"] is { } e) throw new InvalidOperationException(e.ToString());
         return r["ok"];
+    }
+
+    /// <summary>Types text and Enter into a file dialog (centred, so under the pointer at the screen's centre), as a user does.</summary>
+    public void Type(string text)
+    {
+        Thread.Sleep(2000);
+        foreach (var args in new[] { new[] { "mousemove", "--polar", "0", "0", "type", "--delay", "30", text }, ["key", "Return"] })
+        {
+            var psi = new ProcessStartInfo("xdotool", args) { UseShellExecute = false };
+            foreach (var kv in _display) psi.Environment[kv.Key] = kv.Value;
+            Process.Start(psi)!.WaitForExit(30_000);
+        }
     }
 
     public string Error(string method, JsonObject? args = null) => Assert.Throws<InvalidOperationException>(() => Call(method, args)).Message;

@@ -136,6 +136,19 @@ public class MainWindowTests(MainWindow w) : IClassFixture<MainWindow>
     }
 
     [Fact]
+    public void Imported_theme_package_is_listed_under_the_id_the_import_gave_it()
+    {
+        var pkg = Path.Combine(Exe.TempDir(), "sunset.gzhtheme");
+        using (var zip = ZipFile.Open(pkg, ZipArchiveMode.Create))
+        using (var s = new StreamWriter(zip.CreateEntry("theme.json").Open()))
+            s.Write("{\"id\": \"Sunset Theme\", \"name\": \"日落\", \"tokens\": {\"primary\": \"#F97316\"}}");
+        w.Eval("window.imported = call('theme.import'); 1");
+        w.Type(pkg); // 导入主题包 dialog
+        Assert.Equal("sunset-theme", w.Eval("imported.then(r => r.id)")!.ToString());
+        Assert.Contains(w.Call("themes")!["themes"]!.AsArray(), t => t!["id"]!.ToString() == "sunset-theme");
+    }
+
+    [Fact]
     public void Word_and_pdf_import_are_reached_from_the_window()
     {
         var dir = Exe.TempDir();
