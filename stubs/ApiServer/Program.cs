@@ -50,9 +50,8 @@ app.MapGet("/v1/order/status", (string? order_no) =>
 
 app.MapGet("/v1/version/latest", () => Results.Json(Data("version.json")));
 
-IResult Page(string title, string text) => Results.Content(
-    $"<!doctype html><meta charset=utf-8><title>{title}</title><p>{System.Net.WebUtility.HtmlEncode(text)}</p>", "text/html; charset=utf-8");
-app.MapGet("/pay/{orderNo}", (string orderNo) => Page("支付（替身）", $"这是支付页的替身：订单 {orderNo} 不会扣款，也不会变成已支付。"));
+app.MapGet("/pay/{orderNo}", (string orderNo) => Results.Content("<!doctype html><meta charset=utf-8><title>支付（替身）</title>" +
+    $"<p>这是支付页的替身：订单 {System.Net.WebUtility.HtmlEncode(orderNo)} 不会扣款，也不会变成已支付。</p>", "text/html; charset=utf-8"));
 
 app.Map("/v1/{**rest}", () => Fail(404, "接口不存在"));
 
