@@ -8,22 +8,28 @@ public class CliTests
     const string Article = "# 标题 | Title\n\n正文**加粗**、`代码`。\n\n## 小节\n\n- 甲\n- 乙\n\n| 列一 | 列二 |\n|:---|:---:|\n| 甲 | 乙 |\n\n- [x] 完成\n\n" +
         ":::cover\ntitle: 封面标题\nbadge: 新 | | 热 | 荐\n:::\n\n:::timeline\n- 2023 | 起步 | 小团队 | 试点\n:::\n";
 
-    static string WriteArticle(string dir)
+    static string WriteArticle(string dir, string markdown = Article)
     {
         var md = Path.Combine(dir, "in.md");
-        File.WriteAllText(md, Article);
+        File.WriteAllText(md, markdown);
         return md;
+    }
+
+    /// <summary>--render of the markdown with the theme; the page, fragment and stats files it writes.</summary>
+    static (string Page, string Fragment, string Stats) Render(string theme, string markdown = Article)
+    {
+        var dir = Exe.TempDir();
+        var outHtml = Path.Combine(dir, "out.html");
+        var (code, output) = Exe.Run("--render", WriteArticle(dir, markdown), outHtml, theme);
+        Assert.True(code == 0, output);
+        return (File.ReadAllText(outHtml), File.ReadAllText(outHtml + ".fragment.html"), File.ReadAllText(outHtml + ".stats.txt"));
     }
 
     [Fact]
     public void Render_writes_page_fragment_and_stats_for_the_chosen_theme()
     {
-        var dir = Exe.TempDir();
-        var outHtml = Path.Combine(dir, "out.html");
-        var (code, output) = Exe.Run("--render", WriteArticle(dir), outHtml, "moyu-green");
-        Assert.True(code == 0, output);
-        var fragment = File.ReadAllText(outHtml + ".fragment.html");
-        Assert.Contains(fragment, File.ReadAllText(outHtml));
+        var (page, fragment, stats) = Render("moyu-green");
+        Assert.Contains(fragment, page);
         Assert.Contains(">01<", fragment);
         Assert.Contains("text-align:center", fragment);
         Assert.DoesNotContain("class=", fragment);
@@ -31,7 +37,6 @@ public class CliTests
         Assert.Contains(">新<", fragment);
         Assert.Contains(">热<", fragment);
         Assert.Contains("小团队 | 试点", fragment);
-        var stats = File.ReadAllText(outHtml + ".stats.txt");
         Assert.Contains("theme=moyu-green", stats);
         Assert.Contains("warnings=0", stats);
     }
@@ -39,13 +44,9 @@ public class CliTests
     [Fact]
     public void Render_of_a_theme_without_components_falls_back_with_warnings()
     {
-        var dir = Exe.TempDir();
-        var outHtml = Path.Combine(dir, "out.html");
-        var (code, output) = Exe.Run("--render", WriteArticle(dir), outHtml, "qingyan-blue");
-        Assert.True(code == 0, output);
+        var (_, fragment, stats) = Render("qingyan-blue");
         // The timeline falls back to its item text; the cover has no fallback and only warns.
-        Assert.Contains("2023 | 起步 | 小团队 | 试点", File.ReadAllText(outHtml + ".fragment.html"));
-        var stats = File.ReadAllText(outHtml + ".stats.txt");
+        Assert.Contains("2023 | 起步 | 小团队 | 试点", fragment);
         Assert.Contains("theme=qingyan-blue", stats);
         Assert.Contains("主题缺少 cover 组件", stats);
         Assert.Contains("主题缺少 timeline 组件", stats);
@@ -54,16 +55,8 @@ public class CliTests
     [Fact]
     public void Inline_image_stays_in_its_paragraph_in_every_built_in_theme()
     {
-        var dir = Exe.TempDir();
-        var md = Path.Combine(dir, "in.md");
-        File.WriteAllText(md, "文字 ![](a.png) 文字\n");
         foreach (var theme in new[] { "moyu-green", "nuanyang-orange", "qingyan-blue", "shuimo-ink" })
-        {
-            var outHtml = Path.Combine(dir, theme + ".html");
-            var (code, output) = Exe.Run("--render", md, outHtml, theme);
-            Assert.True(code == 0, output);
-            Assert.Matches("<p[^>]*>文字 <img src=\"a.png\"[^<]*> 文字</p>", File.ReadAllText(outHtml + ".fragment.html"));
-        }
+            Assert.Matches("<p[^>]*>文字 <img src=\"a.png\"[^<]*> 文字</p>", Render(theme, "文字 ![](a.png) 文字\n").Fragment);
     }
 
     [Fact]
