@@ -117,11 +117,11 @@ public sealed class ThemeRenderer
                 var badges = (d.Attrs.GetValueOrDefault("badge") ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 EmitDirective(ctx, "cover", new Dictionary<string, string>
                 {
-                    ["label"] = d.Attrs.GetValueOrDefault("label") ?? "洞见",
-                    ["title"] = d.Attrs.GetValueOrDefault("title") ?? d.Arg,
-                    ["sub"] = d.Attrs.GetValueOrDefault("sub") ?? "",
-                    ["badge1"] = badges.ElementAtOrDefault(0) ?? "",
-                    ["badge2"] = badges.ElementAtOrDefault(1) ?? ""
+                    ["label"] = WebUtility.HtmlEncode(d.Attrs.GetValueOrDefault("label") ?? "洞见"),
+                    ["title"] = WebUtility.HtmlEncode(d.Attrs.GetValueOrDefault("title") ?? d.Arg),
+                    ["sub"] = WebUtility.HtmlEncode(d.Attrs.GetValueOrDefault("sub") ?? ""),
+                    ["badge1"] = WebUtility.HtmlEncode(badges.ElementAtOrDefault(0) ?? ""),
+                    ["badge2"] = WebUtility.HtmlEncode(badges.ElementAtOrDefault(1) ?? "")
                 }, "");
                 break;
             }
@@ -135,7 +135,7 @@ public sealed class ThemeRenderer
                 var html = RenderFragment(d.Text, ctx);
                 EmitDirective(ctx, "tip", new Dictionary<string, string>
                 {
-                    ["title"] = d.Arg,
+                    ["title"] = WebUtility.HtmlEncode(d.Arg),
                     ["body"] = html,
                     ["tipColor"] = ctx.Theme.Token(d.Name + "Color", ctx.Theme.Token("primary", "")),
                     ["tipBg"] = ctx.Theme.Token(d.Name + "Bg", ctx.Theme.Token("primaryBg", "")),
@@ -157,7 +157,7 @@ public sealed class ThemeRenderer
                 var sb = new StringBuilder();
                 for (var i = 0; i < items.Count; i++)
                 {
-                    var (title, note) = SplitPair(items[i]);
+                    var (title, note) = SplitPair(WebUtility.HtmlEncode(items[i]));
                     // index is zero-padded and no is not: item 3 gives "03" and "3", item 12 gives
                     // "12" for both.
                     sb.Append(Fill(ctx.Theme.For("step"), ctx.Theme, new() { ["index"] = (i + 1).ToString("00"), ["no"] = (i + 1).ToString(), ["title"] = title, ["note"] = note }));
@@ -179,7 +179,7 @@ public sealed class ThemeRenderer
                     // At most three fields, so extra pipes stay in the note. "2023 | 起步 | 小团队 |
                     // 试点" gives badge 2023, title 起步, note "小团队 | 试点". With a single field, that
                     // text is both badge and title.
-                    var p = items[i].Split('|', 3, StringSplitOptions.TrimEntries);
+                    var p = WebUtility.HtmlEncode(items[i]).Split('|', 3, StringSplitOptions.TrimEntries);
                     // Only the final item gets last="1" and a lineHeight of 0. Every other item
                     // gets 48px.
                     var last = i == items.Count - 1 ? "1" : "";
@@ -208,7 +208,7 @@ public sealed class ThemeRenderer
                 {
                     // num comes from the first field; no is the item's position, padded, such as
                     // "01".
-                    var p = items[i].Split('|', 3, StringSplitOptions.TrimEntries);
+                    var p = WebUtility.HtmlEncode(items[i]).Split('|', 3, StringSplitOptions.TrimEntries);
                     sb.Append(Fill(ctx.Theme.For("partsItem"), ctx.Theme, new()
                     {
                         ["num"] = p.ElementAtOrDefault(0) ?? "",
@@ -223,7 +223,7 @@ public sealed class ThemeRenderer
             case "card": // 文章卡片
             {
                 var body = RenderFragment(d.Text, ctx);
-                EmitDirective(ctx, "card", new() { ["title"] = d.Arg, ["body"] = body }, body);
+                EmitDirective(ctx, "card", new() { ["title"] = WebUtility.HtmlEncode(d.Arg), ["body"] = body }, body);
                 break;
             }
             case "footer":
@@ -233,7 +233,7 @@ public sealed class ThemeRenderer
                 break;
             }
             case "divider":
-                EmitDirective(ctx, "divider", new() { ["text"] = d.Arg }, WebUtility.HtmlEncode(d.Arg));
+                EmitDirective(ctx, "divider", new() { ["text"] = WebUtility.HtmlEncode(d.Arg) }, WebUtility.HtmlEncode(d.Arg));
                 break;
             case "raw":
             case "html": // raw HTML blocks; allow '::: html' too
@@ -393,10 +393,11 @@ public sealed class ThemeRenderer
         s = OnAttr.Replace(s, "");
         // Only the "javascript:" prefix is removed; the rest of the attribute value stays.
         s = JsUrl.Replace(s, "");
-        return s.Trim();
+        // A pass that removed anything runs again, so pieces split by a nested copy cannot rejoin.
+        return s.Length == html.Length ? s.Trim() : ScrubHtml(s);
     }
 
-    private void RenderBlocks(ContainerBlock container, Ctx ctx)
+    private void RenderBlocks(IEnumerable<Block> container, Ctx ctx)
     {
         foreach (var block in container)
         {
@@ -481,6 +482,14 @@ public sealed class ThemeRenderer
                                     // inline renders its own box.
                                     isTask = leaf.Inline.FirstOrDefault() is TaskList;
                                     content = RenderInlines(leaf.Inline, ctx.Theme);
+                                    // The item's later blocks (a nested list, a second paragraph)
+                                    // follow its first line, counted like a fragment's.
+                                    var rest = new Ctx { Theme = ctx.Theme, Chapter = ctx.Chapter };
+                                    RenderBlocks(cb.SkipWhile(x => x != b).Skip(1), rest);
+                                    content += rest.Output;
+                                    ctx.Warnings.AddRange(rest.Warnings);
+                                    ctx.Blocks += rest.Blocks;
+                                    ctx.Chapter = rest.Chapter;
                                     break;
                                 }
                             }
@@ -650,6 +659,13 @@ public sealed class ThemeRenderer
             case HtmlInline html:
                 sb.Append(ScrubHtml(html.Tag));
                 break;
+            case HtmlEntityInline entity:
+                sb.Append(WebUtility.HtmlEncode(entity.Transcoded.ToString()));
+                break;
+            case AutolinkInline auto:
+                // Like other links, only the text shows, and an autolink's text is its address.
+                sb.Append(WebUtility.HtmlEncode(auto.Url));
+                break;
             case ContainerInline container:
                 RenderInlineChildren(container, theme, sb);
                 break;
@@ -731,6 +747,12 @@ public sealed class ThemeRenderer
                 case LineBreakInline:
                     // A line break becomes a single space so words on adjacent lines don't merge.
                     sb.Append(' ');
+                    break;
+                case HtmlEntityInline e:
+                    sb.Append(e.Transcoded.ToString());
+                    break;
+                case AutolinkInline a:
+                    sb.Append(a.Url);
                     break;
                 // Emphasis, links and images recurse here. Task boxes, raw HTML and other leaf
                 // inlines add nothing.
