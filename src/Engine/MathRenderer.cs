@@ -28,10 +28,10 @@ public static class MathRenderer
         ["psi"] = ("ψ", false), ["omega"] = ("ω", false),
         ["Gamma"] = ("Γ", false), ["Delta"] = ("Δ", false), ["Theta"] = ("Θ", false),
         ["Lambda"] = ("Λ", false), ["Xi"] = ("Ξ", false), ["Pi"] = ("Π", false),
-        ["Sigma"] = ("Σ", true), ["Phi"] = ("Φ", false), ["Psi"] = ("Ψ", false), ["Omega"] = ("Ω", false),
+        ["Sigma"] = ("Σ", false), ["Phi"] = ("Φ", false), ["Psi"] = ("Ψ", false), ["Omega"] = ("Ω", false),
         ["times"] = ("×", false), ["div"] = ("÷", false), ["cdot"] = ("·", false),
         ["pm"] = ("±", false), ["mp"] = ("∓", false),
-        ["leq"] = ("≤", false), ["ge"] = ("≥", false), ["geq"] = ("≥", false),
+        ["le"] = ("≤", false), ["leq"] = ("≤", false), ["ge"] = ("≥", false), ["geq"] = ("≥", false),
         ["ne"] = ("≠", false), ["neq"] = ("≠", false), ["approx"] = ("≈", false),
         ["equiv"] = ("≡", false), ["in"] = ("∈", false), ["notin"] = ("∉", false),
         ["subset"] = ("⊂", false), ["infty"] = ("∞", false), ["partial"] = ("∂", false),
@@ -94,14 +94,17 @@ public static class MathRenderer
 
     private static string ConvertLine(string line, string color)
     {
+        // 行内代码 `...` 先整段匹配并原样保留
+        const string code = @"(?<code>`+).+?\k<code>|";
         // 块级 $$...$$
-        line = Regex.Replace(line, @"\$\$\s*(.+?)\s*\$\$",
-            m => Img(m.Groups[1].Value, color, 22));
+        line = Regex.Replace(line, code + @"\$\$\s*(.+?)\s*\$\$",
+            m => m.Groups["code"].Success ? m.Value : Img(m.Groups[1].Value, color, 22));
 
         // 行内 $...$（避免误触货币金额：内容首尾不能为空格，结尾 $ 后不能紧跟数字，且不跨行）
-        line = Regex.Replace(line, @"(?<!\\)\$(?!\s)([^$\n]{1,160})(?<!\s)\$(?!\d)",
+        line = Regex.Replace(line, code + @"(?<!\\)\$(?!\s)([^$\n]{1,160})(?<!\s)\$(?!\d)",
             m =>
             {
+                if (m.Groups["code"].Success) return m.Value;
                 var tex = m.Groups[1].Value;
                 if (tex.Contains('$')) return m.Value;
                 return Img(tex, color, 17);
@@ -321,7 +324,7 @@ public static class MathRenderer
         var body = new StringBuilder();
         body.Append($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{N(width)}\" height=\"{N(height)}\" " +
                     $"viewBox=\"0 0 {N(width)} {N(height)}\" role=\"img\">");
-        body.Append($"<g fill=\"{color}\" font-family=\"Times New Roman,STIXGeneral,Cambria,serif\" font-size=\"{N(em)}\" " +
+        body.Append($"<g fill=\"{color}\" color=\"{color}\" font-family=\"Times New Roman,STIXGeneral,Cambria,serif\" font-size=\"{N(em)}\" " +
                     $"transform=\"translate({N(x0)},{N(y)})\">");
         body.Append(root.Svg);
         body.Append("</g></svg>");
@@ -403,6 +406,14 @@ public static class MathRenderer
                     double overhead = em * 0.12;        // 横线上方间隙
                     double top = body.Ascent + overhead;
                     double w = radW + body.Width + em * 0.10;
+                    if (sq.Index is not null)
+                    {
+                        // 根指数：小号，放在根号钩的左上方；太宽时整个根号右移让位
+                        var ix = Layout(sq.Index, em * 0.6);
+                        Place(ix, x, -top * 0.6);
+                        f.Ascent = Math.Max(f.Ascent, top * 0.6 + ix.Ascent);
+                        x += Math.Max(0, ix.Width - radW * 0.45);
+                    }
                     // 根号符号
                     sb.Append($"<text x=\"{N(x)}\" y=\"0\" font-size=\"{N(em * 1.35)}\" text-anchor=\"start\">&#8730;</text>");
                     sb.Append($"<line x1=\"{N(x + radW - em * 0.04)}\" y1=\"{N(-top)}\" x2=\"{N(x + w)}\" y2=\"{N(-top)}\" stroke=\"currentColor\" stroke-width=\"{N(em * 0.055)}\"/>");
