@@ -40,6 +40,10 @@ public static class DocxImporter
             if (node.Name == W + "p")
             {
                 var (text, boldAll) = ReadParagraph(node);
+                // This counts paragraphs that contain a drawing, not drawings: two pictures in one
+                // paragraph count once. A picture alone in its paragraph counts too.
+                if (node.Descendants(W + "drawing").Any() || node.Descendants(W + "pict").Any())
+                    images++;
                 if (text.Length == 0) continue;
 
                 // Headings are tested before lists, so a heading paragraph that also has numbering
@@ -58,18 +62,15 @@ public static class DocxImporter
                 else
                 {
                     paragraphs++;
-                    // 整段加粗且很短的，当小标题处理
+                    // A list line before ends with one newline; the blank line ends the list.
+                    if (sb.Length > 1 && sb[^2] != '\n') sb.Append('\n');
+                    // 整段加粗且很短的，当小标题处理；每个 run 已自带 **，合成一对
                     if (boldAll && text.Length <= 40)
-                        sb.Append("**").Append(text).Append("**");
+                        sb.Append("**").Append(text.Replace("**", "")).Append("**");
                     else
                         sb.Append(text);
                     sb.Append("\n\n");
                 }
-
-                // This counts paragraphs that contain a drawing, not drawings: two pictures in one
-                // paragraph count once.
-                if (node.Descendants(W + "drawing").Any() || node.Descendants(W + "pict").Any())
-                    images++;
             }
             else if (node.Name == W + "tbl")
             {
@@ -140,9 +141,9 @@ public static class DocxImporter
             return style.Contains('1') ? 1 : style.Contains('2') ? 2 : 3;
 
         var lvl = p.Element(W + "pPr")?.Element(W + "outlineLvl")?.Attribute(W + "val")?.Value;
-        // outlineLvl is zero-based: val 0 is level 1.
+        // outlineLvl is zero-based: val 0 is level 1. Levels past 6 stay at ######.
         if (lvl != null && int.TryParse(lvl, out var o) && o is >= 0 and <= 8)
-            return o + 1;
+            return Math.Min(o + 1, 6);
         return 0;
     }
 
@@ -168,10 +169,10 @@ public static class DocxImporter
         bool firstRow = true;
         foreach (var tr in rows)
         {
-            // A cell's w:t texts are joined with spaces, which flattens cells with several
-            // paragraphs. A literal | would split the cell, so it becomes 丨.
+            // A cell's paragraphs are joined with spaces, their runs without, which flattens cells
+            // with several paragraphs. A literal | would split the cell, so it becomes 丨.
             var cells = tr.Elements(W + "tc").Select(tc =>
-                string.Join(" ", tc.Descendants(W + "t").Select(t => t.Value))
+                string.Join(" ", tc.Descendants(W + "t").GroupBy(t => t.Ancestors(W + "p").FirstOrDefault()).Select(g => string.Concat(g.Select(t => t.Value))))
                       .Replace("|", "丨").Trim()).ToList();
             if (cells.Count == 0) continue;
 

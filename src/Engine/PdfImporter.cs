@@ -227,7 +227,15 @@ public static class PdfImporter
         while (i < s.Length)
         {
             char c = s[i];
-            if (c == '\\' && i + 1 < s.Length)
+            if (c == '\\' && i + 1 < s.Length && s[i + 1] is >= '0' and <= '7')
+            {
+                // \ddd：一到三位八进制，一个字节
+                int v = 0, k = i + 1;
+                for (; k < s.Length && k < i + 4 && s[k] is >= '0' and <= '7'; k++) v = v * 8 + (s[k] - '0');
+                sb.Append((char)(v & 0xFF));
+                i = k;
+            }
+            else if (c == '\\' && i + 1 < s.Length)
             {
                 char n = s[i + 1];
                 sb.Append(n switch { 'n' => '\n', 'r' => '\r', 't' => '\t', 'b' => '\b', 'f' => '\f', _ => n });
@@ -400,7 +408,7 @@ public static class PdfImporter
                 if (r.Success) { var fo = Object(int.Parse(r.Groups[1].Value)); if (fo != null) fontDict = fo.Dict; }
             }
 
-            foreach (Match m in Regex.Matches(fontDict, @"/(F\w*)\s+(\d+)\s+\d+\s+R"))
+            foreach (Match m in Regex.Matches(fontDict, @"/([^\s/<>\[\](){}%]+)\s+(\d+)\s+\d+\s+R"))
             {
                 var fo = Object(int.Parse(m.Groups[2].Value));
                 if (fo == null) continue;
@@ -443,7 +451,7 @@ public static class PdfImporter
                     int k = System.Convert.ToInt32(m.Groups[1].Value, 16);
                     var dsts = Regex.Matches(m.Groups[3].Value, @"<([0-9A-Fa-f]+)>");
                     for (int i = 0; i < dsts.Count; i++)
-                        map[k + i] = ((char)System.Convert.ToInt32(dsts[i].Groups[1].Value, 16)).ToString();
+                        Add(map, (k + i).ToString("X"), dsts[i].Groups[1].Value, addr: 1);
                 }
             }
             return map;
