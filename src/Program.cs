@@ -413,7 +413,8 @@ static class Program
         // be written.
         AppLog.Write("--diag 输出：\n" + report);
         var rp = Path.Combine(AppLog.Dir, "diag.txt");
-        try { File.WriteAllText(rp, report, System.Text.Encoding.UTF8); } catch { }
+        var saved = true;
+        try { File.WriteAllText(rp, report, System.Text.Encoding.UTF8); } catch { saved = false; }
         // WinExe 没有控制台，把输出顺手写窗口，至少用户粘进聊天也能读
         try
         {
@@ -423,7 +424,7 @@ static class Program
             // UTF-8 so the Chinese report text displays correctly in the console.
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             Console.WriteLine(report);
-            Console.WriteLine("\n已保存到 " + rp);
+            Console.WriteLine((saved ? "\n已保存到 " : "\n未能保存到 ") + rp);
         }
         catch { }
         return 0;

@@ -37,6 +37,8 @@ public static class ProjectFile
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tmp = path + ".tmp";
+        // A temporary file left by an earlier failed save would make Create mode refuse to open.
+        File.Delete(tmp);
         using (var zip = ZipFile.Open(tmp, ZipArchiveMode.Create))
         {
             AddText(zip, ContentEntry, proj.Markdown ?? "");

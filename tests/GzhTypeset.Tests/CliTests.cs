@@ -60,6 +60,23 @@ public class CliTests
     }
 
     [Fact]
+    public void Render_encodes_the_text_of_directives_and_their_items()
+    {
+        var (_, fragment, _) = Render("moyu-green",
+            ":::cover\ntitle: 1 < 2 的秘密\nsub: 研发 & 产品\n:::\n\n::: divider A & B\n:::\n\n::: tip 用 <b> 加粗\n内容\n:::\n\n:::steps\n- 安装 a<b | 运行 &c\n:::\n");
+        foreach (var text in new[] { "1 &lt; 2 的秘密", "研发 &amp; 产品", "A &amp; B", "用 &lt;b&gt; 加粗", "安装 a&lt;b", "运行 &amp;c" })
+            Assert.Contains(text, fragment);
+    }
+
+    [Fact]
+    public void Render_keeps_entities_autolinks_and_the_later_blocks_of_a_list_item()
+    {
+        var (_, fragment, _) = Render("moyu-green", "版权 &copy; 与 &lt;a&gt;，见 <https://typeset.example>。\n\n- 第一项\n  - 子项\n\n  第二段\n- 第二项\n");
+        Assert.Contains("版权 © 与 &lt;a&gt;，见 https://typeset.example。", fragment);
+        Assert.Matches("第一项.*子项.*第二段.*第二项", fragment);
+    }
+
+    [Fact]
     public void Bench_writes_bench_txt_beside_the_input()
     {
         var dir = Exe.TempDir();
@@ -94,6 +111,13 @@ public class CliTests
         // Each glyph is drawn at the size it was laid out at: fraction parts 0.92em, the superscript 0.72em of 18.
         Assert.Contains("font-size=\"16.56\" font-style=\"italic\">E<", text);
         Assert.Contains("font-size=\"12.96\">2<", text);
+
+        // A root's index is drawn small, and \le is ≤ like \leq.
+        (code, output) = Exe.Run("--math", @"\sqrt[3]{x}\le y", svg);
+        Assert.True(code == 0, output);
+        text = File.ReadAllText(svg);
+        Assert.Contains("font-size=\"10.8\">3<", text);
+        Assert.Contains(">≤<", text);
     }
 
     [Fact]

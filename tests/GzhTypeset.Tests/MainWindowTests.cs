@@ -17,6 +17,11 @@ public class MainWindowTests(MainWindow w) : IClassFixture<MainWindow>
         var r = w.Call("render", O(("markdown", "## 小节\n\n正文"), ("themeId", "qingyan-blue")))!;
         Assert.Equal("moyu-green", r["theme"]!.ToString());
         Assert.Contains(">01<", r["html"]!.ToString());
+        // Formulas become SVG images whose lines take the theme's text colour too; code spans stay as written.
+        var html = w.Call("render", O(("markdown", "半 $\\frac{1}{2}$，运行 `echo $HOME/$USER`"), ("themeId", "moyu-green")))!["html"]!.ToString();
+        var svg = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(System.Text.RegularExpressions.Regex.Match(html, "base64,([^\"]+)").Groups[1].Value));
+        Assert.Contains("fill=\"#1f2328\" color=\"#1f2328\"", svg);
+        Assert.Contains("echo $HOME/$USER", html);
         // Typing in the editor updates the preview on screen.
         w.Eval("editor.value = '## 小节\\n\\n刚打的字'; editor.dispatchEvent(new Event('input'))");
         for (var i = 0; i < 20 && !w.Eval("preview.innerText")!.ToString().Contains("刚打的字"); i++) Thread.Sleep(250);
@@ -107,6 +112,7 @@ public class MainWindowTests(MainWindow w) : IClassFixture<MainWindow>
     {
         var dir = Exe.TempDir();
         var proj = Path.Combine(dir, "a.gzhproj");
+        File.WriteAllText(proj + ".tmp", ""); // left by an earlier save that failed part way
         w.Call("project.save", O(("markdown", "# 工程"), ("title", "工程"), ("theme", "moyu-green"), ("path", proj)));
         using (var zip = ZipFile.OpenRead(proj)) Assert.NotNull(zip.GetEntry("content.md"));
 
