@@ -271,14 +271,17 @@ public sealed class ThemeRenderer
     }
 
     /// <summary>Renders a markdown fragment (directive body) with the same pipeline.</summary>
-    private string RenderFragment(string md, Ctx ctx)
+    private string RenderFragment(string md, Ctx ctx) =>
+        string.IsNullOrWhiteSpace(md) ? "" : RenderFragment(Markdown.Parse(md, _pipeline), ctx);
+
+    /// <summary>Renders blocks (a parsed fragment, a list item's later blocks) into their own output.</summary>
+    private string RenderFragment(IEnumerable<Block> blocks, Ctx ctx)
     {
-        if (string.IsNullOrWhiteSpace(md)) return "";
         // A fresh Ctx gives the fragment its own output but carries Chapter in and back out, so h2
         // numbering inside directive bodies continues the article's sequence. Its warnings and
         // block count are merged into the parent.
         var sub = new Ctx { Theme = ctx.Theme, Chapter = ctx.Chapter };
-        RenderBlocks(Markdown.Parse(md, _pipeline), sub);
+        RenderBlocks(blocks, sub);
         ctx.Warnings.AddRange(sub.Warnings);
         ctx.Blocks += sub.Blocks;
         ctx.Chapter = sub.Chapter;
@@ -483,13 +486,8 @@ public sealed class ThemeRenderer
                                     isTask = leaf.Inline.FirstOrDefault() is TaskList;
                                     content = RenderInlines(leaf.Inline, ctx.Theme);
                                     // The item's later blocks (a nested list, a second paragraph)
-                                    // follow its first line, counted like a fragment's.
-                                    var rest = new Ctx { Theme = ctx.Theme, Chapter = ctx.Chapter };
-                                    RenderBlocks(cb.SkipWhile(x => x != b).Skip(1), rest);
-                                    content += rest.Output;
-                                    ctx.Warnings.AddRange(rest.Warnings);
-                                    ctx.Blocks += rest.Blocks;
-                                    ctx.Chapter = rest.Chapter;
+                                    // follow its first line as a fragment.
+                                    content += RenderFragment(cb.SkipWhile(x => x != b).Skip(1), ctx);
                                     break;
                                 }
                             }
