@@ -68,7 +68,7 @@ public static class Workspace
     {
         // Each call rewrites the whole prefs file.
         Prefs()[key] = value;
-        Savepreferences();
+        SavePrefs();
     }
 
     public static string GetPref(string key, string fallback = "")
@@ -89,7 +89,7 @@ public static class Workspace
         try { return n.GetValue<int>(); } catch { return fallback; }
     }
 
-    private static void Savepreferences()
+    private static void SavePrefs()
     {
         try { WriteAtomic(PrefsPath, Prefs().ToJsonString()); } catch { }
     }
@@ -97,7 +97,7 @@ public static class Workspace
     public static string LastTheme
     {
         get => Prefs()["lastTheme"]?.GetValue<string>() ?? "";
-        set { Prefs()["lastTheme"] = value ?? ""; Savepreferences(); }
+        set { Prefs()["lastTheme"] = value ?? ""; SavePrefs(); }
     }
 
     // ── 资源（图片等）放在 workspace/assets/，Markdown 里用 assets://文件名 引用 ──
