@@ -682,16 +682,15 @@ public sealed class HostBridge
     /// <summary>查工具版最新版本（自家服务器）。前端拿去和本地版本号比较。</summary>
     private static async Task<JsonNode?> CheckUpdateAsync()
     {
-        const string appVersion = "0.9.16";
         try
         {
             var r = await new ServerClient().LatestVersionAsync();
             var latest = r["version"]?.GetValue<string>() ?? "";
             return new JsonObject
             {
-                ["current"] = appVersion,
+                ["current"] = AppVersion.Current,
                 ["latest"] = latest,
-                ["hasUpdate"] = !string.IsNullOrEmpty(latest) && !string.Equals(latest, appVersion),
+                ["hasUpdate"] = !string.IsNullOrEmpty(latest) && !string.Equals(latest, AppVersion.Current),
                 ["url"] = r["url"]?.GetValue<string>() ?? "",
                 ["notes"] = r["notes"]?.GetValue<string>() ?? "",
             };

@@ -28,7 +28,7 @@ static class Program
         // Sends UI-thread exceptions to ThreadException instead of ending the process. WinForms
         // only accepts this before the first window is created.
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-        AppLog.Write("==== 启动 v0.9.16 ====");
+        AppLog.Write($"==== 启动 v{AppVersion.Current} ====");
         AppLog.Write($"程序目录 {AppContext.BaseDirectory}");
         AppLog.Write($"系统 {Environment.OSVersion} · .NET {Environment.Version} · {Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")}");
         // The licence loads before any command-line branch, so every mode, including --diag and
@@ -346,7 +346,7 @@ static class Program
         var L = new List<string>
         {
             $"排版助手 启动体检  {DateTime.Now:yyyy-MM-dd HH:mm:ss}",
-            "版本        v0.9.16",
+            $"版本        v{AppVersion.Current}",
             $"程序目录    {AppContext.BaseDirectory}",
             $"系统        {Environment.OSVersion}  {(Environment.Is64BitOperatingSystem ? "x64" : "x86")}系统 / "
             + $"{(Environment.Is64BitProcess ? "x64" : "x86")}进程",
