@@ -356,7 +356,7 @@ public sealed class HostBridge
 
         if (!File.Exists(path)) throw new InvalidOperationException("文件不存在");
 
-        var r = Engine.DocxImporter.Convert(path);
+        var r = DocxImporter.Convert(path);
         return new JsonObject
         {
             ["cancelled"] = false,
@@ -421,7 +421,7 @@ public sealed class HostBridge
         }
         if (!File.Exists(path)) throw new InvalidOperationException("文件不存在");
 
-        var r = Engine.PdfImporter.Convert(path);
+        var r = PdfImporter.Convert(path);
         return new JsonObject
         {
             ["cancelled"] = false,
@@ -587,7 +587,7 @@ public sealed class HostBridge
             .OrderBy(x => x).ToList();
         if (files.Count == 0) throw new InvalidOperationException("目录里没有 .md 文件");
 
-        var renderer = new GzhTypeset.Engine.ThemeRenderer();
+        var renderer = new ThemeRenderer();
         int done = 0; var failed = new JsonArray();
         foreach (var f in files)
         {
@@ -771,11 +771,11 @@ public sealed class HostBridge
             return int.TryParse(raw[s..n], out var v) ? v : fallback;
         }
 
-        var bytes = System.Text.Encoding.UTF8.GetBytes(raw);
+        var bytes = Encoding.UTF8.GetBytes(raw);
         var start = At("StartFragment:", 0);
         var end = At("EndFragment:", 0);
         if (start <= 0 || end <= start || end > bytes.Length) return raw;
-        return System.Text.Encoding.UTF8.GetString(bytes, start, end - start);
+        return Encoding.UTF8.GetString(bytes, start, end - start);
     }
 
     /// <summary>在线商店商品列表。</summary>
@@ -841,7 +841,7 @@ public sealed class HostBridge
         if (string.IsNullOrEmpty(markdown) || !markdown.Contains('$')) return markdown;
         // 公式用主题的正文色着色
         var text = theme.Token("text", "#1f2328");
-        return GzhTypeset.Engine.MathRenderer.ConvertMarkdown(markdown, text);
+        return MathRenderer.ConvertMarkdown(markdown, text);
     }
 
     private JsonNode? RenderPayload(JsonObject p)

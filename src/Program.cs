@@ -286,7 +286,7 @@ static class Program
         var lines = new List<string>();
         // Every line is collected whether or not a console exists, so the report file holds the
         // same text.
-        void Out(string s) { lines.Add(s); if (hasConsole) System.Console.WriteLine(s); }
+        void Out(string s) { lines.Add(s); if (hasConsole) Console.WriteLine(s); }
         var s = License.State;
         Out("设备码      " + License.MachineId);
         Out($"当前版本    {License.Label}（{s.Plan}）");

@@ -204,7 +204,7 @@ public static class PdfImporter
         // PDF 字符串是一串字节；按字体的 ToUnicode 换回去
         var bytes = Encoding.Latin1.GetBytes(raw);
         if (!fontMap.TryGetValue(font, out var map) || map.Count == 0) return raw;
-        return PdfImporter.CMap.Apply(bytes, map);
+        return CMap.Apply(bytes, map);
     }
 
     static bool IsDelim(char c) => char.IsWhiteSpace(c) || c is '(' or ')' or '<' or '>' or '[' or ']' or '{' or '}' or '/' or '%';
@@ -346,7 +346,7 @@ public static class PdfImporter
                     int es = body.LastIndexOf("endstream", StringComparison.Ordinal);
                     if (es < bs) es = body.Length;
                     string slice = body[bs..es];
-                    obj.Data = PdfImporter.Inflate(slice, obj.Dict);
+                    obj.Data = Inflate(slice, obj.Dict);
                 }
                 else obj.Dict = body;
                 obj.InitContents();
