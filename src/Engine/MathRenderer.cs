@@ -159,9 +159,10 @@ public static class MathRenderer
                     nodes.RemoveAt(nodes.Count - 1);
                     // A script after an existing Script merges into it, so x^2_i becomes one node
                     // with both scripts. A repeated ^ or _ replaces the earlier argument.
-                    var bases = prev is Script ps ? ps.Base : new List<Node> { prev };
-                    var sup = prev is Script ps2 ? ps2.Sup : null;
-                    var sub = prev is Script ps3 ? ps3.Sub : null;
+                    var ps = prev as Script;
+                    var bases = ps?.Base ?? new List<Node> { prev };
+                    var sup = ps?.Sup;
+                    var sub = ps?.Sub;
                     if (c == '^') sup = argNodes; else sub = argNodes;
                     nodes.Add(new Script(bases, sup, sub));
                 }
@@ -205,11 +206,10 @@ public static class MathRenderer
             }
             case "sqrt":
             {
-                int start = j;
                 var (idx, j2) = ReadOptional(tex, j);
                 // With no [index], the body is read from the original position rather than from
                 // ReadOptional's result.
-                var (body, j3) = ReadArg(tex, idx == null ? start : j2);
+                var (body, j3) = ReadArg(tex, idx == null ? j : j2);
                 nodes.Add(new RadicalNode(Parse(body), idx == null ? null : Parse(idx)));
                 return j3;
             }
@@ -303,8 +303,6 @@ public static class MathRenderer
         public double Descent;        // 下缘高度（基线以下，正值）
         public string Svg = "";
     }
-
-    private static Frag Empty(double em) => new() { Width = 0, Ascent = 0.45 * em, Descent = 0.16 * em };
 
     /// <summary>
     /// The invariant culture keeps '.' as the decimal separator in SVG numbers. With at most three
@@ -482,10 +480,10 @@ public static class MathRenderer
 
     private static Frag WordFrag(string s, double em, bool upright)
     {
-        double w = 0, A = 0.47 * em, D = 0.16 * em;
-        foreach (var c in s) { w += CharWidth(c, em); A = Math.Max(A, char.IsUpper(c) || char.IsDigit(c) ? 0.7 * em : 0.47 * em); D = Math.Max(D, "(),;[]/|".Contains(c) ? 0.24 * em : 0.16 * em); }
+        double w = 0, ascent = 0.47 * em, descent = 0.16 * em;
+        foreach (var c in s) { w += CharWidth(c, em); ascent = Math.Max(ascent, char.IsUpper(c) || char.IsDigit(c) ? 0.7 * em : 0.47 * em); descent = Math.Max(descent, "(),;[]/|".Contains(c) ? 0.24 * em : 0.16 * em); }
         string italic = upright ? "" : " font-style=\"italic\"";
-        return new Frag { Width = w, Ascent = A, Descent = D, Svg = $"<text x=\"0\" y=\"0\" font-size=\"{N(em)}\"{italic}>{Esc(s)}</text>" };
+        return new Frag { Width = w, Ascent = ascent, Descent = descent, Svg = $"<text x=\"0\" y=\"0\" font-size=\"{N(em)}\"{italic}>{Esc(s)}</text>" };
     }
 
     private static double CharWidth(char c, double em)
@@ -493,7 +491,7 @@ public static class MathRenderer
         if (char.IsWhiteSpace(c)) return em * 0.30;
         // The order matters: narrow letters and "MWmw" are tested before the general uppercase
         // width. With em=18, 'i' is 5.76 wide and 'M' is 15.48.
-        if ("fijltr".Contains(c) || c == 't') return em * 0.32;
+        if ("fijltr".Contains(c)) return em * 0.32;
         if ("MWmw".Contains(c)) return em * 0.86;
         if (char.IsUpper(c)) return em * 0.66;
         if (char.IsDigit(c)) return em * 0.50;
