@@ -209,7 +209,6 @@ public static class PdfImporter
 
     static bool IsDelim(char c) => char.IsWhiteSpace(c) || c is '(' or ')' or '<' or '>' or '[' or ']' or '{' or '}' or '/' or '%';
     static void SkipSpaces(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
-    static void SkipToken(string s, ref int i) { SkipSpaces(s, ref i); while (i < s.Length && !IsDelim(s[i])) i++; }
     static string PeekToken(string s, int i) { SkipSpaces(s, ref i); int st = i; while (i < s.Length && !IsDelim(s[i])) i++; return s.Substring(st, i - st); }
     static float ReadNumber(string s, ref int i)
     {
@@ -432,7 +431,7 @@ public static class PdfImporter
             // beginbfchar ... endbfchar : <src> <dst>
             foreach (Match blk in Regex.Matches(text, @"beginbfchar(.*?)endbfchar", RegexOptions.Singleline))
                 foreach (Match m in Regex.Matches(blk.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]*)>"))
-                    Add(map, m.Groups[1].Value, m.Groups[2].Value, addr: 1);
+                    Add(map, m.Groups[1].Value, m.Groups[2].Value);
             // beginbfrange ... endbfrange : <src_start> <src_end> <dst_start>
             foreach (Match blk in Regex.Matches(text, @"beginbfrange(.*?)endbfrange", RegexOptions.Singleline))
             {
@@ -451,13 +450,13 @@ public static class PdfImporter
                     int k = System.Convert.ToInt32(m.Groups[1].Value, 16);
                     var dsts = Regex.Matches(m.Groups[3].Value, @"<([0-9A-Fa-f]+)>");
                     for (int i = 0; i < dsts.Count; i++)
-                        Add(map, (k + i).ToString("X"), dsts[i].Groups[1].Value, addr: 1);
+                        Add(map, (k + i).ToString("X"), dsts[i].Groups[1].Value);
                 }
             }
             return map;
         }
 
-        static void Add(Dictionary<int, string> map, string src, string dst, int addr)
+        static void Add(Dictionary<int, string> map, string src, string dst)
         {
             if (dst.Length == 0) return;
             int code = System.Convert.ToInt32(src, 16);
