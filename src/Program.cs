@@ -343,7 +343,7 @@ static class Program
 
     static int Diag()
     {
-        var L = new List<string>
+        var lines = new List<string>
         {
             $"排版助手 启动体检  {DateTime.Now:yyyy-MM-dd HH:mm:ss}",
             $"版本        v{AppVersion.Current}",
@@ -356,27 +356,27 @@ static class Program
         };
         var ui = Path.Combine(AppContext.BaseDirectory, "ui");
         var html = Path.Combine(ui, "index.html");
-        L.Add("[界面文件] " + (File.Exists(html) ? "OK" : "缺失！") + "  " + html);
+        lines.Add("[界面文件] " + (File.Exists(html) ? "OK" : "缺失！") + "  " + html);
         foreach (var f in new[] { "app.js", "styles.css", "i18n.js" })
-            L.Add("           " + (File.Exists(Path.Combine(ui, f)) ? "OK" : "缺失！") + "  ui\\" + f);
+            lines.Add("           " + (File.Exists(Path.Combine(ui, f)) ? "OK" : "缺失！") + "  ui\\" + f);
         try
         {
             var themes = Theme.LoadAll(Path.Combine(AppContext.BaseDirectory, "Themes"));
-            L.Add("[主题]      " + (themes.Count > 0 ? $"OK  {themes.Count} 套" : "缺失！"));
+            lines.Add("[主题]      " + (themes.Count > 0 ? $"OK  {themes.Count} 套" : "缺失！"));
         }
-        catch (Exception ex) { L.Add("[主题]      读取失败 " + ex.Message); }
+        catch (Exception ex) { lines.Add("[主题]      读取失败 " + ex.Message); }
         bool writable = DirWritable(AppContext.BaseDirectory);
-        L.Add("[安装目录]  " + (writable ? "可写" : "不可写（正常：Program Files 下应当不可写，日志已改写到 %LOCALAPPDATA%）"));
-        L.Add("[日志目录]  " + AppLog.Dir + "  " + (DirWritable(AppLog.Dir) ? "可写" : "不可写！诊断线索会丢"));
+        lines.Add("[安装目录]  " + (writable ? "可写" : "不可写（正常：Program Files 下应当不可写，日志已改写到 %LOCALAPPDATA%）"));
+        lines.Add("[日志目录]  " + AppLog.Dir + "  " + (DirWritable(AppLog.Dir) ? "可写" : "不可写！诊断线索会丢"));
         try
         {
             var v = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString();
-            L.Add("[WebView2]  OK  运行时版本 " + v);
+            lines.Add("[WebView2]  OK  运行时版本 " + v);
         }
         catch (Exception ex)
         {
-            L.Add("[WebView2]  **缺失**：" + ex.Message);
-            L.Add("            下载 https://developer.microsoft.com/microsoft-edge/webview2/ 安装后重启软件");
+            lines.Add("[WebView2]  **缺失**：" + ex.Message);
+            lines.Add("            下载 https://developer.microsoft.com/microsoft-edge/webview2/ 安装后重启软件");
         }
         // 单实例：不必再开第二个窗口，探锁就够；但要同时报"可见窗口/无窗口残留"——后者正是用户反复双击起不来的元凶
         bool held = true;
@@ -393,22 +393,22 @@ static class Program
                 // Every same-named process without a visible window is counted as a leftover.
                 if (h != IntPtr.Zero && IsWindowVisible(h)) vis++; else bad++;
             }
-            L.Add($"[单实例]    锁被占用：可见窗口 {vis} 个，无窗口残留 {bad} 个");
-            if (vis > 0) L.Add("            可见窗口存在 → 新启动会被叫到前台后退出，属正常行为");
-            else L.Add("            **没有任何可见窗口** → 这是僵尸进程，新版会自动清理它；若仍有残留请手动结束所有 排版助手.exe 进程后重试");
+            lines.Add($"[单实例]    锁被占用：可见窗口 {vis} 个，无窗口残留 {bad} 个");
+            if (vis > 0) lines.Add("            可见窗口存在 → 新启动会被叫到前台后退出，属正常行为");
+            else lines.Add("            **没有任何可见窗口** → 这是僵尸进程，新版会自动清理它；若仍有残留请手动结束所有 排版助手.exe 进程后重试");
         }
-        else L.Add("[单实例]    没有其它实例");
+        else lines.Add("[单实例]    没有其它实例");
         try
         {
             var s = License.State;
-            L.Add($"[授权]      {License.Label}  plan={s.Plan}  pro={s.IsPro}  额度={s.Balance:N0}");
-            L.Add("[机器码]    " + License.MachineId);
+            lines.Add($"[授权]      {License.Label}  plan={s.Plan}  pro={s.IsPro}  额度={s.Balance:N0}");
+            lines.Add("[机器码]    " + License.MachineId);
         }
-        catch (Exception ex) { L.Add("[授权]      读取失败 " + ex.Message); }
-        L.Add("");
-        L.Add("---- 最近日志 ----");
-        L.Add(AppLog.Tail(40));
-        var report = string.Join("\n", L);
+        catch (Exception ex) { lines.Add("[授权]      读取失败 " + ex.Message); }
+        lines.Add("");
+        lines.Add("---- 最近日志 ----");
+        lines.Add(AppLog.Tail(40));
+        var report = string.Join("\n", lines);
         // The report is logged before diag.txt is written, so it survives even if that file cannot
         // be written.
         AppLog.Write("--diag 输出：\n" + report);
