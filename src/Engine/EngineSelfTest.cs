@@ -287,8 +287,8 @@ badge: 标签一 | 标签二
 
                 // 危险属性要被清掉
                 var dirty = "<section style=\"padding:10px\"><p onclick=\"x()\">带事件</p></section>\n\n正文";
-                var dr2 = r.Render(dirty, th);
-                Check("直通 HTML 的事件属性被清掉", !dr2.Html.Contains("onclick"));
+                var dr = r.Render(dirty, th);
+                Check("直通 HTML 的事件属性被清掉", !dr.Html.Contains("onclick"));
 
                 // ::: html 块：整块当 HTML 输出，不套成品样式
                 var rawBlock = "前文\n\n:::html\n<section style=\"padding:8px\"><p>原样块</p></section>\n:::\n\n后文";
