@@ -156,7 +156,7 @@ public sealed class HostBridge
             ["maxAccounts"] = s.MaxAccounts,
             ["machineId"] = License.MachineId,
             ["proThemeCount"] = 3,
-            ["freeTheme"] = "moyu-green",
+            ["freeTheme"] = License.FreeTheme,
         };
     }
 
