@@ -124,11 +124,7 @@ public sealed class MainForm : Form
     }
 
     /// <summary>授权变了：让界面重新取计划和主题锁。</summary>
-    public void NotifyPlanChanged() => Post(new JsonObject
-    {
-        ["event"] = "plan",
-        ["data"] = new JsonObject { ["label"] = License.Label, ["pro"] = License.Pro, ["code"] = License.PlanCode },
-    });
+    public void NotifyPlanChanged() => Post(new JsonObject { ["event"] = "plan" });
 
     /// <summary>偏好由界面自己用（编辑区字号、默认作者、导出目录），这里只把新值推过去。</summary>
     public void ApplyPrefs() => Post(new JsonObject { ["event"] = "prefs", ["data"] = Workspace.AllPrefs().DeepClone() });

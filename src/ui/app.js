@@ -22,7 +22,8 @@ function post(event, data) { chrome.webview.postMessage({ event, data }); }
 
 chrome.webview.addEventListener('message', e => {
   const m = e.data;
-  if (m.event === 'plan') return refreshPlan().then(loadThemes).then(render).catch(showError(t('dlg.license')));
+  // 授权变了：主题列表的回包里带着计划，一起刷新
+  if (m.event === 'plan') return loadThemes().then(render).catch(showError(t('dlg.license')));
   if (m.event === 'prefs') return applyPrefs(m.data);
   const p = pending.get(m.id);
   if (!p) return;
@@ -449,7 +450,6 @@ function licensePanel() {
     btn(t('lic.signout'), async () => {
       if (!await confirmBox(t('lic.signout') + '？')) return;
       await call('license.signout');
-      await refreshPlan();
       await loadThemes();
       await render();
       await status_();
