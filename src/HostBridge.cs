@@ -1029,7 +1029,7 @@ public sealed class HostBridge
     }
 
     /// <summary>结果必须回到 WebView2 所在的 UI 线程，回包一律走 PostWebMessageAsJson。</summary>
-    private void Reply(JsonObject payload)
+    internal void Reply(JsonObject payload)
     {
         var core = _web.CoreWebView2;
         if (core is null) return;

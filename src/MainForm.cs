@@ -124,17 +124,10 @@ public sealed class MainForm : Form
     }
 
     /// <summary>授权变了：让界面重新取计划和主题锁。</summary>
-    public void NotifyPlanChanged() => Post(new JsonObject { ["event"] = "plan" });
+    public void NotifyPlanChanged() => _bridge.Reply(new JsonObject { ["event"] = "plan" });
 
     /// <summary>偏好由界面自己用（编辑区字号、默认作者、导出目录），这里只把新值推过去。</summary>
-    public void ApplyPrefs() => Post(new JsonObject { ["event"] = "prefs", ["data"] = Workspace.AllPrefs().DeepClone() });
-
-    void Post(JsonObject message)
-    {
-        var json = message.ToJsonString();
-        void Send() => _web.CoreWebView2?.PostWebMessageAsJson(json);
-        if (InvokeRequired) BeginInvoke(Send); else Send();
-    }
+    public void ApplyPrefs() => _bridge.Reply(new JsonObject { ["event"] = "prefs", ["data"] = Workspace.AllPrefs().DeepClone() });
 
     /// <summary>内置主题 + 用户主题（Workspace.UserThemesDir）。</summary>
     public IReadOnlyList<Theme> ReloadThemes() =>
