@@ -10,11 +10,6 @@ namespace Microsoft.Web.WebView2.Core;
 
 public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
 
-public class CoreWebView2EnvironmentOptions
-{
-    public string? AdditionalBrowserArguments { get; set; }
-}
-
 public class CoreWebView2Settings
 {
     public bool AreDevToolsEnabled { get; set; } = true;
@@ -27,13 +22,6 @@ public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
     internal CoreWebView2WebMessageReceivedEventArgs(string json) => WebMessageAsJson = json;
     public string WebMessageAsJson { get; }
-
-    public string TryGetWebMessageAsString()
-    {
-        using var d = JsonDocument.Parse(WebMessageAsJson);
-        if (d.RootElement.ValueKind != JsonValueKind.String) throw new ArgumentException("消息不是字符串");
-        return d.RootElement.GetString()!;
-    }
 }
 
 public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -56,10 +44,9 @@ public class CoreWebView2PrintSettings
 public class CoreWebView2Environment
 {
     internal const string Chromium = "/usr/bin/chromium";
-    internal string? ExtraArgs { get; private set; }
 
-    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
-        => Task.FromResult(new CoreWebView2Environment { ExtraArgs = options?.AdditionalBrowserArguments });
+    public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
+        => Task.FromResult(new CoreWebView2Environment());
 
     public static string GetAvailableBrowserVersionString(string? browserExecutableFolder = null)
     {
@@ -88,7 +75,6 @@ public class CoreWebView2Environment
         var args = new List<string> { "--no-sandbox", "--test-type", "--disable-gpu", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync" };
         // about:blank is not accepted as an app URL (it opens a tabbed window)
         if (windowClass != null) { args.Add("--app=data:text/html,"); args.Add("--class=" + windowClass); }
-        if (!string.IsNullOrWhiteSpace(ExtraArgs)) args.AddRange(ExtraArgs!.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
         var b = await Puppeteer.LaunchAsync(new LaunchOptions
         {
             ExecutablePath = Chromium,
@@ -196,8 +182,6 @@ public class CoreWebView2
     }
 
     public void Navigate(string uri) => Go(_page.GoToAsync(uri));
-
-    public void NavigateToString(string htmlContent) => Go(_page.SetContentAsync(htmlContent));
 
     void Go(Task t) => t.ContinueWith(r =>
     {
